@@ -20,7 +20,7 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.Views
 
             // Sets the title of the whole main window, not this control, so a main window must
             // already exist when this view is built.
-            System.Windows.Application.Current.MainWindow.Title = Resources.Title;
+            System.Windows.Application.Current.MainWindow.Title = Core.Properties.Resources.Title;
         }
     }
 }
