@@ -22,5 +22,11 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.Views
             // already exist when this view is built.
             System.Windows.Application.Current.MainWindow.Title = Core.Properties.Resources.Title;
         }
+
+        private void OnViewClick(object sender, RoutedEventArgs e)
+        {
+            // Each item's View button views the source the item shows.
+            ((Core.BaseDiagnosticSource)((FrameworkElement)sender).DataContext).View(sender);
+        }
     }
 }
