@@ -48,7 +48,7 @@ namespace Omron.Evtarel.ErrorReporting.Tests
 
         protected string DriveOmronFolder
         {
-            get { return this.InstallPath.Substring(0, 2) + "\\OMRON"; }
+            get { return Path.Combine(this.InstallPath.Substring(0, 2), "OMRON"); }
         }
 
         public void Dispose()

@@ -91,8 +91,6 @@ namespace Omron.Evtarel.ErrorReporting.LogFiles
             var cxserverLogFiles = this.GetCxserverLogFileNames();
             var middlewareLogFiles = this.GetMiddlewareLogFileNames();
             var cxOneLogFiles = this.GetCxOneLogFiles();
-            // This path is built but never added to fileNames, so the online edit folder is not
-            // collected.
             var onlineEditLogFiles = Path.Combine(this.DiagnosticsDirectory, LogFilesDiagnosticSource.OnlineEditLogFolder);
             // DoNotVerify returns the path even when the folder does not exist, so the entry is
             // always added below.
@@ -106,6 +104,7 @@ namespace Omron.Evtarel.ErrorReporting.LogFiles
             // This is a folder, not a file, and it is added without any existence check; a null or
             // missing directory still becomes an entry.
             fileNames.Add(this.buildLogDirectory);
+            fileNames.Add(onlineEditLogFiles);
             fileNames.Add(meLogFiles);
 
             // All paths go into one group under this source's name; the order of fileNames follows
