@@ -342,7 +342,7 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
             {
                 // Strips the final segment. For example, "Project\\Sub\\a.xml" gives
                 // "Project\\Sub".
-                return filePath.Replace("\\" + Path.GetFileName(filePath), "");
+                return filePath.Replace(Path.DirectorySeparatorChar + Path.GetFileName(filePath), "");
             }
             catch (ArgumentException)
             {
@@ -590,7 +590,7 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
                         var path = new List<string>();
                         foreach (var file in filenames)
                         {
-                            path.Add(file.Replace(this.errorReportingService.SysmacStudioSolutionsDirectory + "\\", ""));
+                            path.Add(file.Replace(this.errorReportingService.SysmacStudioSolutionsDirectory + Path.DirectorySeparatorChar, ""));
                         }
 
                         foreach (var file in path)
@@ -689,7 +689,7 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
             {
                 // Copy does not overwrite. An existing destination raises IOException and the file
                 // is skipped.
-                File.Copy(this.errorReportingService.SysmacStudioSolutionsDirectory + "\\" + filePath, destFilePath);
+                File.Copy(this.errorReportingService.SysmacStudioSolutionsDirectory + Path.DirectorySeparatorChar + filePath, destFilePath);
                 // The entry goes under its relative parent folder inside the zip.
                 zip.AddFile(destFilePath, parentFolder);
             }
