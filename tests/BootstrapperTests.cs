@@ -14,6 +14,7 @@ namespace Omron.Evtarel.ErrorReporting.Tests
         [Fact]
         public void StartListsTheSixSourcesNonOptionalFirstAndInitialisesThem()
         {
+            this.UseUiThread();
             var viewModel = new Bootstrapper().Run().Resolve<ErrorReportingViewModel>();
 
             Assert.False(viewModel.SaveCommand.CanExecute(null));

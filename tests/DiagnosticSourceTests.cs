@@ -127,10 +127,9 @@ namespace Omron.Evtarel.ErrorReporting.Tests
         [Fact]
         public void EventLogSavesTheEntriesOfTheLastTenDaysNewestFirstWithTheWerFolder()
         {
-            EventLog.CreateEventSource("ErrorReportingTests", "Application");
             foreach (var message in new[] { "eleven days old", "one day old", "new" })
             {
-                EventLog.WriteEntry("ErrorReportingTests", message);
+                EventLog.WriteEntry(EventSource, message);
             }
 
             // Mono's file-backed log keeps each entry in a file; two of them are dated back.

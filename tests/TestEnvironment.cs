@@ -12,14 +12,14 @@ namespace Omron.Evtarel.ErrorReporting.Tests
 
     /// <summary>
     /// Each test starts from an empty Mono registry, event log and application data folder, all
-    /// in one temp folder, and runs with a single-threaded synchronization context as the UI
-    /// thread would. Mono reads these places once a process, so the tests do not run in parallel.
+    /// in one temp folder. Mono reads these places once a process, so the tests do not run in parallel.
     /// </summary>
     public abstract class TestEnvironment : IDisposable
     {
         protected static readonly string Root = Path.Combine(Path.GetTempPath(), "ErrorReportingTests");
 
-        private readonly SynchronizationContext previousContext = SynchronizationContext.Current;
+        protected const string EventSource = "ErrorReportingTests";
+
         private readonly BlockingCollection<Action> posted = new BlockingCollection<Action>();
 
         static TestEnvironment()
@@ -33,7 +33,9 @@ namespace Omron.Evtarel.ErrorReporting.Tests
         {
             this.Dispose();
             Directory.CreateDirectory(this.InstallPath);
-            SynchronizationContext.SetSynchronizationContext(new UiContext(this.posted));
+
+            // Every Windows has an Application log; Mono's file-backed one is made with its source.
+            EventLog.CreateEventSource(EventSource, "Application");
         }
 
         /// <summary>
@@ -53,7 +55,6 @@ namespace Omron.Evtarel.ErrorReporting.Tests
 
         public void Dispose()
         {
-            SynchronizationContext.SetSynchronizationContext(this.previousContext);
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
             foreach (var folder in Directory.Exists(Root) ? Directory.GetDirectories(Root) : new string[0])
             {
@@ -80,6 +81,15 @@ namespace Omron.Evtarel.ErrorReporting.Tests
             {
                 key.SetValue("INSTALLPATH", this.InstallPath);
             }
+        }
+
+        /// <summary>
+        /// Makes the test's thread the UI thread: the background workers started on it from now on
+        /// post back to it, and <see cref="RunUntil"/> runs what they post.
+        /// </summary>
+        protected void UseUiThread()
+        {
+            SynchronizationContext.SetSynchronizationContext(new UiContext(this.posted));
         }
 
         /// <summary>
