@@ -12,15 +12,17 @@ namespace Omron.Evtarel.ErrorReporting.Tests
 
     public class ErrorReportingServiceTests : TestEnvironment
     {
-        [Fact]
-        public void InstallDirectoriesComeFromTheRegistryAndReportsSitOnTheInstallDrive()
+        [Theory]
+        [InlineData("SOFTWARE\\Omron")]
+        [InlineData("SOFTWARE\\Wow6432Node\\Omron")]
+        public void InstallDirectoriesComeFromTheRegistryOrIts64BitNodeAndReportsSitOnTheInstallDrive(string omronKey)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Omron\\Sysmac Studio"))
+            using (var key = Registry.LocalMachine.CreateSubKey(omronKey + "\\Sysmac Studio"))
             {
                 key.SetValue("INSTALLPATH", "D:\\Program Files\\OMRON\\Sysmac Studio");
             }
 
-            using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Omron\\CDM20\\SYSTEM"))
+            using (var key = Registry.LocalMachine.CreateSubKey(omronKey + "\\CDM20\\SYSTEM"))
             {
                 key.SetValue("PATH", "C:\\Program Files\\OMRON\\CX-Server\\");
             }
@@ -31,26 +33,6 @@ namespace Omron.Evtarel.ErrorReporting.Tests
             Assert.Equal("C:\\Program Files\\OMRON\\CX-Server\\", service.CxserverDirectory);
             Assert.Equal("D:\\OMRON\\ErrorReports", service.OmronErrorReportsDirectory);
             Assert.Equal("D:\\OMRON\\Data\\Solution", service.SysmacStudioSolutionsDirectory);
-        }
-
-        [Fact]
-        public void InstallDirectoriesFallBackToThe64BitNode()
-        {
-            using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Wow6432Node\\Omron\\Sysmac Studio"))
-            {
-                key.SetValue("INSTALLPATH", "E:\\Sysmac Studio");
-            }
-
-            using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Wow6432Node\\Omron\\CDM20\\SYSTEM"))
-            {
-                key.SetValue("PATH", "E:\\CX-Server\\");
-            }
-
-            var service = new ErrorReportingService();
-
-            Assert.Equal("E:\\Sysmac Studio", service.SysmacStudioDirectory);
-            Assert.Equal("E:\\CX-Server\\", service.CxserverDirectory);
-            Assert.Equal("E:\\OMRON\\ErrorReports", service.OmronErrorReportsDirectory);
         }
 
         [Fact]

@@ -8,6 +8,7 @@ namespace Omron.Evtarel.ErrorReporting.Tests
 
     using Omron.Evtarel.ErrorReporting.Core;
     using Omron.Evtarel.ErrorReporting.Core.Properties;
+    using Omron.Evtarel.ErrorReporting.Implementation.Services;
     using Omron.Evtarel.ErrorReporting.Implementation.ViewModels;
     using Omron.Evtarel.ErrorReporting.Shell;
 
@@ -33,22 +34,46 @@ namespace Omron.Evtarel.ErrorReporting.Tests
         [Fact]
         public void SaveWritesOneInnerZipPerTickedSourceAndOpenSelectsTheReport()
         {
+            // Two install logs of one name: the flat Logs zip keeps them apart.
+            var installLogs = new[] { InstallLog(Path.GetTempPath()), InstallLog(new ErrorReportingService().LogDirectory) };
             var record = this.RecordExplorer();
             var viewModel = this.StartViewModel();
 
-            this.Save(viewModel);
+            try
+            {
+                this.Save(viewModel);
+            }
+            finally
+            {
+                File.Delete(installLogs[0]);
+            }
 
             Assert.Equal(Resources.StatusSave, viewModel.Status);
             var report = Directory.GetFiles(this.ReportsFolder).Single();
             Assert.Equal(Path.GetFileName(report), Path.GetFileName(viewModel.SavedFileName));
             Assert.StartsWith("ErrorReport", Path.GetFileName(report));
             Assert.Equal(new[] { "EventLogs.zip", "Logs.zip", "Registry.zip", "SysmacStudioFiles.zip" }, Entries(report));
+            Assert.Equal(new[] { "(1)SysmacStudioInstall.log", "SysmacStudioInstall.log" }, InnerEntries(report, "Logs.zip"));
 
             viewModel.OpenCommand.Execute(null);
             this.RunUntil(() => File.Exists(record) && File.ReadAllText(record).EndsWith("\n"));
 
             // Mono starts a process through a shell-like parser that drops the backslashes.
             Assert.Equal("/Select, " + viewModel.SavedFileName.Replace("\\", string.Empty), File.ReadAllText(record).Trim());
+        }
+
+        [Fact]
+        public void SaveShowsAnErrorWhenTheReportFolderCannotBeMade()
+        {
+            Directory.CreateDirectory(this.DriveOmronFolder);
+            File.WriteAllText(this.ReportsFolder, "a file where the folder should be");
+            var viewModel = this.StartViewModel();
+
+            viewModel.SaveCommand.Execute(null);
+
+            Assert.Equal(Resources.StatusError, viewModel.Status);
+            Assert.False(viewModel.IsSavedFileName);
+            Assert.True(viewModel.SaveCommand.CanExecute(null));
         }
 
         [Fact]
@@ -71,16 +96,7 @@ namespace Omron.Evtarel.ErrorReporting.Tests
             this.Save(viewModel);
 
             Assert.Equal(new[] { "Logs.zip", "Registry.zip", "SolutionFiles.zip", "SysmacStudioFiles.zip" }, Entries(viewModel.SavedFileName));
-            using (var report = ZipFile.Read(viewModel.SavedFileName))
-            using (var inner = new MemoryStream())
-            {
-                report["SolutionFiles.zip"].Extract(inner);
-                inner.Position = 0;
-                using (var solutionFiles = ZipFile.Read(inner))
-                {
-                    Assert.Equal(new[] { "Line2/Line2.manifest", "Line2/Program/Main.xml" }, solutionFiles.EntryFileNames.OrderBy(n => n));
-                }
-            }
+            Assert.Equal(new[] { "Line2/Line2.manifest", "Line2/Program/Main.xml" }, InnerEntries(viewModel.SavedFileName, "SolutionFiles.zip"));
         }
 
         [Fact]
@@ -138,6 +154,27 @@ namespace Omron.Evtarel.ErrorReporting.Tests
             {
                 return zip.EntryFileNames.OrderBy(n => n).ToArray();
             }
+        }
+
+        private static string[] InnerEntries(string zipFile, string innerZip)
+        {
+            using (var zip = ZipFile.Read(zipFile))
+            using (var inner = new MemoryStream())
+            {
+                zip[innerZip].Extract(inner);
+                inner.Position = 0;
+                using (var innerZipFile = ZipFile.Read(inner))
+                {
+                    return innerZipFile.EntryFileNames.OrderBy(n => n).ToArray();
+                }
+            }
+        }
+
+        private static string InstallLog(string folder)
+        {
+            var installLog = Path.Combine(folder, "SysmacStudioInstall.log");
+            File.WriteAllText(installLog, folder);
+            return installLog;
         }
 
         private ErrorReportingViewModel StartViewModel()
