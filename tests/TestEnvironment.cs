@@ -75,9 +75,9 @@ namespace Omron.Evtarel.ErrorReporting.Tests
             }
         }
 
-        protected void RegisterInstallPath(string installKey = "SOFTWARE\\Omron\\Sysmac Studio")
+        protected void RegisterInstallPath()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(installKey))
+            using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Omron\\Sysmac Studio"))
             {
                 key.SetValue("INSTALLPATH", this.InstallPath);
             }
