@@ -34,8 +34,10 @@ namespace Omron.Evtarel.ErrorReporting.Tests
         [Fact]
         public void SaveWritesOneInnerZipPerTickedSourceAndOpenSelectsTheReport()
         {
-            // Two install logs of one name: the flat Logs zip keeps them apart.
+            // Two install logs of one name and a log that has the first numbered name already: the
+            // flat Logs zip keeps the three apart.
             var installLogs = new[] { InstallLog(Path.GetTempPath()), InstallLog(new ErrorReportingService().LogDirectory) };
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(installLogs[1]), "(1)SysmacStudioInstall.log"), "numbered");
             var record = this.RecordExplorer();
             var viewModel = this.StartViewModel();
 
@@ -53,7 +55,7 @@ namespace Omron.Evtarel.ErrorReporting.Tests
             Assert.Equal(Path.GetFileName(report), Path.GetFileName(viewModel.SavedFileName));
             Assert.StartsWith("ErrorReport", Path.GetFileName(report));
             Assert.Equal(new[] { "EventLogs.zip", "Logs.zip", "Registry.zip", "SysmacStudioFiles.zip" }, Entries(report));
-            Assert.Equal(new[] { "(1)SysmacStudioInstall.log", "SysmacStudioInstall.log" }, InnerEntries(report, "Logs.zip"));
+            Assert.Equal(new[] { "(1)SysmacStudioInstall.log", "(2)SysmacStudioInstall.log", "SysmacStudioInstall.log" }, InnerEntries(report, "Logs.zip"));
 
             viewModel.OpenCommand.Execute(null);
             this.RunUntil(() => File.Exists(record) && File.ReadAllText(record).EndsWith("\n"));

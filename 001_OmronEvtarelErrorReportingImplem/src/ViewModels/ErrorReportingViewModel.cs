@@ -732,10 +732,11 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
                 try
                 {
                     // Name clash in the flat work directory gets a counter prefix. With j at 1, a
-                    // second "log.txt" becomes "(1)log.txt" and the next "(2)log.txt".
-                    if (File.Exists(destFilePath))
+                    // second "log.txt" becomes "(1)log.txt" and the next "(2)log.txt"; a numbered
+                    // name that is taken already, as by another source, moves on to the next number.
+                    while (File.Exists(destFilePath))
                     {
-                        string newFilename = string.Format(CultureInfo.CurrentCulture, "({0})" + fileName, sameFilenameNumber);
+                        string newFilename = string.Format(CultureInfo.CurrentCulture, "({0})" + fileName, updateSameFilenameNumber);
                         destFilePath = Path.Combine(this.omronErrorReportsWorkDirectory, newFilename);
                         updateSameFilenameNumber = updateSameFilenameNumber + 1;
                     }
