@@ -110,6 +110,10 @@ namespace Omron.Evtarel.ErrorReporting.Tests
 
             File.WriteAllText(Path.Combine(solution, "Line1.manifest"), "<Manifest><Solution solutionName=\"Packaging line\" /></Manifest>");
             Directory.CreateDirectory(Path.Combine(solution, "..", "NotASolution"));
+
+            // A solution whose manifest is not XML is left out; the others are still offered.
+            Directory.CreateDirectory(Path.Combine(solution, "..", "Broken"));
+            File.WriteAllText(Path.Combine(solution, "..", "Broken", "Broken.manifest"), "not XML");
             new SolutionFilesModule(this.service).Initialize();
             var source = this.service.RegisteredDiagnosticSources.Single();
 

@@ -105,8 +105,8 @@ namespace Omron.Evtarel.ErrorReporting.SolutionFiles
                         try
                         {
                             // The display name comes from the manifest's solutionName attribute
-                            // rather than the folder name; an IO, access or argument failure drops
-                            // only this solution and the loop continues.
+                            // rather than the folder name; an IO, access, argument or XML failure
+                            // drops only this solution and the loop continues.
                             var diagnosticFileNames = new DiagnosticFileNames(GetSolutionNameFromManifestFile(mainfestFile), new List<string>(GetProjctFiles(solutionDirectory)));
                             this.FileNames.Add(diagnosticFileNames);
                         }
@@ -121,6 +121,10 @@ namespace Omron.Evtarel.ErrorReporting.SolutionFiles
                         catch (ArgumentException)
                         {
                             // swallow any exceptions reading directory
+                        }
+                        catch (System.Xml.XmlException)
+                        {
+                            // swallow a manifest that is not XML
                         }
                     }
                 }
