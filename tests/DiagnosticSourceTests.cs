@@ -156,6 +156,8 @@ namespace Omron.Evtarel.ErrorReporting.Tests
         {
             using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Omron\\Sysmac Studio\\Options"))
             {
+                // Mono lists the default value first here, as Windows does when it was set first.
+                key.SetValue(string.Empty, "default");
                 key.SetValue("Language", "en");
             }
 
@@ -169,8 +171,9 @@ namespace Omron.Evtarel.ErrorReporting.Tests
             var studio = root.Element("SubKeys").Element("Key");
             Assert.Equal("Sysmac Studio", (string)studio.Attribute("Name"), ignoreCase: true);
             Assert.Equal(this.InstallPath, (string)studio.Element("Values").Element("Value").Attribute("Value"));
-            var language = studio.Element("SubKeys").Element("Key").Element("Values").Element("Value");
-            Assert.Equal(new[] { "Language", "en", "String" }, language.Attributes().Select(a => a.Value));
+            var options = studio.Element("SubKeys").Element("Key").Element("Values").Elements("Value");
+            Assert.Equal(new[] { string.Empty, "default", "String" }, options.First().Attributes().Select(a => a.Value));
+            Assert.Equal(new[] { "Language", "en", "String" }, options.Last().Attributes().Select(a => a.Value));
         }
 
         private void DateEntryBack(string entryFile, int days)

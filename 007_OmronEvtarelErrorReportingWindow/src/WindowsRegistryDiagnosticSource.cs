@@ -232,9 +232,9 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 				return;
 			}
 			string[] valueNames = registryKey.GetValueNames();
-			// A key whose first value name is empty, such as one holding only its default value,
-			// gets no Values element at all.
-			if (valueNames.Length != 0 && !string.IsNullOrEmpty(valueNames[0]))
+			// A key that holds only its default value, whose name is empty, gets no Values element
+			// at all.
+			if (Array.Exists(valueNames, valueName => !string.IsNullOrEmpty(valueName)))
 			{
 				XElement xElement = new XElement("Values");
 				xElement.Add(new XAttribute("Name", registryName));
