@@ -79,6 +79,22 @@ namespace Omron.Evtarel.ErrorReporting.Tests
         }
 
         [Fact]
+        public void SaveWithNoSourceTickedSavesNothingAndLeavesTheBusyState()
+        {
+            var viewModel = this.StartViewModel();
+            foreach (var source in viewModel.DiagnosticSources)
+            {
+                source.Save = false;
+            }
+
+            viewModel.SaveCommand.Execute(null);
+
+            Assert.False(viewModel.IsWorkInProgress);
+            Assert.Equal(Resources.StatusNoSave, viewModel.Status);
+            Assert.True(viewModel.SaveCommand.CanExecute(null));
+        }
+
+        [Fact]
         public void AnUntickedSourceIsLeftOutAndTheChosenSolutionIsSavedWithItsFolders()
         {
             foreach (var name in new[] { "Line1", "Line2" })

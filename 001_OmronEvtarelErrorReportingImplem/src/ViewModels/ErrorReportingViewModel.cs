@@ -442,6 +442,13 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
         private void Save(object o)
         {
             this.SavedFileName = string.Empty;
+            if (!this.DiagnosticSources.Any(r => r.Save))
+            {
+                // No saver would start, and only the last saver's completion leaves the busy state.
+                this.Status = Core.Properties.Resources.StatusNoSave;
+                return;
+            }
+
             // The current culture may use '/' and ':', which are not allowed in Windows file
             // names, so both become spaces. Two saves with the same text collide, and the older
             // file is deleted below.
