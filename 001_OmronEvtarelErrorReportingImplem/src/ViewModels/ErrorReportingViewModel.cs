@@ -31,6 +31,7 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
         private string workInProgressMessageProperty;
         private string statusProperty;
         private bool isInitialisedProperty;
+        private bool isCancelled;
         /// <summary>
         /// Fixed folder name under the temp path. Every save deletes and recreates this same
         /// folder, so files from an earlier run are never packed again.
@@ -483,6 +484,7 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
                 }
 
                 // Disables Save and enables Cancel for the duration.
+                this.isCancelled = false;
                 this.IsWorkInProgress = true;
                 this.WorkInProgressMessage = Core.Properties.Resources.WorkInProgressMessageSaving;
                 this.WorkInProgressPercentage = 0;
@@ -775,7 +777,9 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
             try
             {
                 this.workers.Remove((BackgroundWorker)sender);
-                if (!e.Cancelled)
+                // After Cancel, a saver that was already copying is treated as cancelled too, so it
+                // does not make the report again.
+                if (!e.Cancelled && !this.isCancelled)
                 {
                     var diagnosticSource = e.Result as BaseDiagnosticSource;
                     if (diagnosticSource != null)
@@ -874,8 +878,9 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
 
         private void Cancel(object o)
         {
-            // CancelAsync only sets CancellationPending. Savers already past that check finish
-            // normally.
+            // CancelAsync only sets CancellationPending. Savers already past that check finish,
+            // and SaveWorkerCompleted drops what they made.
+            this.isCancelled = true;
             foreach (var worker in this.workers)
             {
                 worker.CancelAsync();
