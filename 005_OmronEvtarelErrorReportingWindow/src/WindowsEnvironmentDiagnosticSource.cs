@@ -178,9 +178,13 @@ namespace Omron.Evtarel.ErrorReporting.WindowsEnvironment
 													dotNetVersion.Add(v + "  " + vSubKeyName);
 												}
 											}
+
+											vSubKey.Close();
 										}
 									}
 								}
+
+								vKey.Close();
 							}
 						}
 					}

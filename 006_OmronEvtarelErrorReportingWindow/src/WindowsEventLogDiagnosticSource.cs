@@ -119,6 +119,8 @@ namespace Omron.Evtarel.ErrorReporting.WindowsEventLog
                         FileNames.Add(new DiagnosticFileNames(Name, _filenames));                        
                     }
 
+                    esoft.Dispose();
+
                     
 
                 }

@@ -81,6 +81,7 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 				}
 				if (registryKey != null)
 				{
+					registryKey.Close();
 					// The dictionary maps a subkey path to the hive it lives under. Only paths
 					// that opened are stored, so the later passes skip absent or forbidden keys.
 					this.registrySaveEntries.Add(text, Registry.CurrentUser);
@@ -99,6 +100,7 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 				}
 				if (registryKey2 != null)
 				{
+					registryKey2.Close();
 					this.registrySaveEntries.Add(text2, Registry.LocalMachine);
 				}
 			}
@@ -201,6 +203,7 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 			// Each value counts as one node, matching the per-value increment in AddXmlNodes.
 			this.numberOfNodes += registryKey.GetValueNames().Length;
 			string[] subKeyNames = registryKey.GetSubKeyNames();
+			registryKey.Close();
 			if (subKeyNames.Length != 0)
 			{
 				// Each subkey also counts as one node, since AddXmlNodes increments once after
@@ -270,6 +273,7 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 				parentElement.Add(xElement);
 			}
 			string[] subKeyNames = registryKey.GetSubKeyNames();
+			registryKey.Close();
 			if (subKeyNames.Length != 0)
 			{
 				XElement xElement3 = new XElement("SubKeys");

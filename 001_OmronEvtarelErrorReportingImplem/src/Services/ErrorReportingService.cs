@@ -177,6 +177,8 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.Services
                     // root of the install drive. This assumes the path starts with a drive letter.
                     this.installedDrive = this.SysmacStudioDirectory.Substring(0, 2);
                 }
+
+                rk.Close();
             }
         }
 
@@ -197,6 +199,7 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.Services
             {
                 string installPath = (string)rk.GetValue(CxserverInstalledPathRegistryItemName, string.Empty);
                 this.CxserverDirectory = installPath;
+                rk.Close();
             }
         }
     }
