@@ -483,8 +483,8 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
                     File.Delete(this.savedFileName);
                 }
 
-                // Disables Save and enables Cancel for the duration.
                 this.isCancelled = false;
+                // Disables Save and enables Cancel for the duration.
                 this.IsWorkInProgress = true;
                 this.WorkInProgressMessage = Core.Properties.Resources.WorkInProgressMessageSaving;
                 this.WorkInProgressPercentage = 0;
