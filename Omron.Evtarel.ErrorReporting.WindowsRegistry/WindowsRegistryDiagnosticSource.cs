@@ -68,13 +68,12 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 		public WindowsRegistryDiagnosticSource(string diagnosticsDirectory) : base(diagnosticsDirectory, false, true)
 		{
 			this.registrySaveEntries = new Dictionary<string, RegistryKey>();
-			string[] array = this.currentUserSubKeyNames;
-			foreach (string text in array)
+			foreach (string subKeyName in this.currentUserSubKeyNames)
 			{
 				RegistryKey registryKey = null;
 				try
 				{
-					registryKey = Registry.CurrentUser.OpenSubKey(text, RegistryKeyPermissionCheck.ReadSubTree);
+					registryKey = Registry.CurrentUser.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadSubTree);
 				}
 				catch (SecurityException)
 				{
@@ -84,24 +83,23 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 					registryKey.Close();
 					// The dictionary maps a subkey path to the hive it lives under. Only paths
 					// that opened are stored, so the later passes skip absent or forbidden keys.
-					this.registrySaveEntries.Add(text, Registry.CurrentUser);
+					this.registrySaveEntries.Add(subKeyName, Registry.CurrentUser);
 				}
 			}
-			array = this.localMachineSubKeyNames;
-			foreach (string text2 in array)
+			foreach (string subKeyName in this.localMachineSubKeyNames)
 			{
-				RegistryKey registryKey2 = null;
+				RegistryKey registryKey = null;
 				try
 				{
-					registryKey2 = Registry.LocalMachine.OpenSubKey(text2, RegistryKeyPermissionCheck.ReadSubTree);
+					registryKey = Registry.LocalMachine.OpenSubKey(subKeyName, RegistryKeyPermissionCheck.ReadSubTree);
 				}
 				catch (SecurityException)
 				{
 				}
-				if (registryKey2 != null)
+				if (registryKey != null)
 				{
-					registryKey2.Close();
-					this.registrySaveEntries.Add(text2, Registry.LocalMachine);
+					registryKey.Close();
+					this.registrySaveEntries.Add(subKeyName, Registry.LocalMachine);
 				}
 			}
 		}
@@ -113,42 +111,42 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
             // loaded and complete.
             if (Directory.Exists(base.DiagnosticsDirectory))
             {
-                foreach (var current in this.registrySaveEntries)
+                foreach (var entry in this.registrySaveEntries)
                 {
-                    RegistryKey value = current.Value;
-                    string key = current.Key;
-                    this.CountXmlNodes(value, key);
+                    RegistryKey hive = entry.Value;
+                    string subKeyName = entry.Key;
+                    this.CountXmlNodes(hive, subKeyName);
                 }
                 this.currentPercentage = 0.0;
                 // The count covers every value and subkey under all roots, and AddXmlNodes adds
                 // this increment once per written value and subkey, so progress ends near 100. If
                 // nothing is countable, numberOfNodes is zero and the increment is positive
                 // infinity, but no increments are then applied.
-                double percentageIncrement = 100.0 / (double)this.numberOfNodes;
-                string text = Path.Combine(base.DiagnosticsDirectory, this.FileName + ".xml");
+                double percentageIncrement = 100.0 / this.numberOfNodes;
+                string fileName = Path.Combine(base.DiagnosticsDirectory, this.FileName + ".xml");
                 // FileMode.Create truncates any earlier Registry.xml from a previous run.
-                using (FileStream fileStream = new FileStream(text, FileMode.Create))
+                using (FileStream fileStream = new FileStream(fileName, FileMode.Create))
                 {
-                    var xDocument = new XDocument();
-                    XElement xElement = new XElement(RootElementName);
-                    xDocument.Add(xElement);
-                    foreach (var current in this.registrySaveEntries)
+                    var document = new XDocument();
+                    XElement rootElement = new XElement(RootElementName);
+                    document.Add(rootElement);
+                    foreach (var entry in this.registrySaveEntries)
                     {
-                        RegistryKey value = current.Value;
-                        string key = current.Key;
-                        XElement xElement2 = new XElement(RegistryKeyRootElementName);
+                        RegistryKey hive = entry.Value;
+                        string subKeyName = entry.Key;
+                        XElement keyRootElement = new XElement(RegistryKeyRootElementName);
                         // Name is the hive, for example HKEY_LOCAL_MACHINE, and Value is the
                         // subkey path under it.
-                        xElement2.Add(new XAttribute("Name", value.Name));
-                        xElement2.Add(new XAttribute("Value", key));
-                        this.AddXmlNodes(value, xElement2, key, percentageIncrement);
-                        xElement.Add(xElement2);
+                        keyRootElement.Add(new XAttribute("Name", hive.Name));
+                        keyRootElement.Add(new XAttribute("Value", subKeyName));
+                        this.AddXmlNodes(hive, keyRootElement, subKeyName, percentageIncrement);
+                        rootElement.Add(keyRootElement);
                     }
-                    base.WriteXmlToStream(xDocument, fileStream);
+                    base.WriteXmlToStream(document, fileStream);
                 }
                 base.FileNames.Add(new DiagnosticFileNames(this.Name, new List<string>
                 {
-                    text
+                    fileName
                 }));
             }
             base.IsLoaded = true;
@@ -158,40 +156,40 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 
 		private static string GetRegistryValue(RegistryKey registryKey, string name)
 		{
-			object obj = null;
+			object value = null;
 			if (registryKey != null)
 			{
-				obj = registryKey.GetValue(name);
+				value = registryKey.GetValue(name);
 			}
-			if (obj != null)
+			if (value != null)
 			{
 				// Strips the control characters that XML 1.0 does not allow, keeping tab, line
 				// feed and carriage return, so that writing the document cannot fail on them.
-				return Regex.Replace(obj.ToString(), "[\\u0000-\\u0008\\u000B\\u000C\\u000E-\\u001F]", string.Empty);
+				return Regex.Replace(value.ToString(), "[\\u0000-\\u0008\\u000B\\u000C\\u000E-\\u001F]", string.Empty);
 			}
 			return string.Empty;
 		}
 
 		private static string GetRegistryType(RegistryKey registryKey, string name)
 		{
-			object obj = null;
+			object valueKind = null;
 			if (registryKey != null)
 			{
-				obj = registryKey.GetValueKind(name);
+				valueKind = registryKey.GetValueKind(name);
 			}
-			if (obj == null)
+			if (valueKind == null)
 			{
 				return string.Empty;
 			}
-			return obj.ToString();
+			return valueKind.ToString();
 		}
 
-		private void CountXmlNodes(RegistryKey registryField, string registryName)
+		private void CountXmlNodes(RegistryKey hive, string registryName)
 		{
 			RegistryKey registryKey = null;
 			try
 			{
-				registryKey = registryField.OpenSubKey(registryName, RegistryKeyPermissionCheck.ReadSubTree);
+				registryKey = hive.OpenSubKey(registryName, RegistryKeyPermissionCheck.ReadSubTree);
 			}
 			catch (SecurityException)
 			{
@@ -209,23 +207,21 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 				// Each subkey also counts as one node, since AddXmlNodes increments once after
 				// each subkey's recursion.
 				this.numberOfNodes += subKeyNames.Length;
-				string[] array = subKeyNames;
-				for (int i = 0; i < array.Length; i++)
+				foreach (string subKeyName in subKeyNames)
 				{
-					string registryName2 = array[i];
 					// Paths are built relative to the hive, so every level reopens its key from
 					// the root.
-					this.CountXmlNodes(registryField, registryName + "\\" + registryName2);
+					this.CountXmlNodes(hive, registryName + "\\" + subKeyName);
 				}
 			}
 		}
 
-		private void AddXmlNodes(RegistryKey registryField, XElement parentElement, string registryName, double percentageIncrement)
+		private void AddXmlNodes(RegistryKey hive, XElement parentElement, string registryName, double percentageIncrement)
 		{
 			RegistryKey registryKey = null;
 			try
 			{
-				registryKey = registryField.OpenSubKey(registryName, RegistryKeyPermissionCheck.ReadSubTree);
+				registryKey = hive.OpenSubKey(registryName, RegistryKeyPermissionCheck.ReadSubTree);
 			}
 			catch (SecurityException)
 			{
@@ -239,54 +235,52 @@ namespace Omron.Evtarel.ErrorReporting.WindowsRegistry
 			// at all.
 			if (Array.Exists(valueNames, valueName => !string.IsNullOrEmpty(valueName)))
 			{
-				XElement xElement = new XElement("Values");
-				xElement.Add(new XAttribute("Name", registryName));
-				string[] array = valueNames;
-				for (int i = 0; i < array.Length; i++)
+				XElement valuesElement = new XElement("Values");
+				valuesElement.Add(new XAttribute("Name", registryName));
+				foreach (string name in valueNames)
 				{
-					string name = array[i];
-					RegistryKey registryKey2 = null;
+					RegistryKey valueKey = null;
 					try
 					{
 						// The key is opened again for each value, and a value is written only when
 						// that open succeeds.
-						registryKey2 = registryField.OpenSubKey(registryName, RegistryKeyPermissionCheck.ReadSubTree);
+						valueKey = hive.OpenSubKey(registryName, RegistryKeyPermissionCheck.ReadSubTree);
 					}
 					catch (SecurityException)
 					{
 					}
-					if (registryKey2 != null)
+					if (valueKey != null)
 					{
-						string registryValue = GetRegistryValue(registryKey2, name);
-						string registryType = GetRegistryType(registryKey2, name);
-						XElement xElement2 = new XElement("Value");
-						xElement2.Add(new XAttribute("Name", name));
-						xElement2.Add(new XAttribute("Value", registryValue));
-						xElement2.Add(new XAttribute("Type", registryType));
-						xElement.Add(xElement2);
+						string registryValue = GetRegistryValue(valueKey, name);
+						string registryType = GetRegistryType(valueKey, name);
+						XElement valueElement = new XElement("Value");
+						valueElement.Add(new XAttribute("Name", name));
+						valueElement.Add(new XAttribute("Value", registryValue));
+						valueElement.Add(new XAttribute("Type", registryType));
+						valuesElement.Add(valueElement);
 						this.currentPercentage += percentageIncrement;
 						// Rounded for display. A floating-point sum can land slightly above or
 						// below 100 before Initialise sets the final value.
 						base.SavedSizePercentage = Convert.ToInt32(this.currentPercentage);
 					}
 				}
-				parentElement.Add(xElement);
+				parentElement.Add(valuesElement);
 			}
 			string[] subKeyNames = registryKey.GetSubKeyNames();
 			registryKey.Close();
 			if (subKeyNames.Length != 0)
 			{
-				XElement xElement3 = new XElement("SubKeys");
+				XElement subKeysElement = new XElement("SubKeys");
 				for (int j = 0; j < subKeyNames.Length; j++)
 				{
-					XElement xElement4 = new XElement("Key");
-					xElement4.Add(new XAttribute("Name", subKeyNames[j]));
-					this.AddXmlNodes(registryField, xElement4, registryName + "\\" + subKeyNames[j], percentageIncrement);
-					xElement3.Add(xElement4);
+					XElement keyElement = new XElement("Key");
+					keyElement.Add(new XAttribute("Name", subKeyNames[j]));
+					this.AddXmlNodes(hive, keyElement, registryName + "\\" + subKeyNames[j], percentageIncrement);
+					subKeysElement.Add(keyElement);
 					this.currentPercentage += percentageIncrement;
 					base.SavedSizePercentage = Convert.ToInt32(this.currentPercentage);
 				}
-				parentElement.Add(xElement3);
+				parentElement.Add(subKeysElement);
 			}
 		}
 	}
