@@ -66,15 +66,15 @@ namespace Omron.Evtarel.ErrorReporting.WindowsEventLog
                 try
                 {
                     var fromDate = DateTime.Now.AddDays(EventLogTimeGeneratedDays * -1);
-                    EventLog esoft = new EventLog();
-                    esoft.Log = "Application"; // call the Application Log
+                    EventLog eventLog = new EventLog();
+                    eventLog.Log = "Application"; // call the Application Log
                     
                     // Keeps only entries from the last ten days, newest first. The query is lazy,
                     // so Count() and the foreach below each read the log again.
-                    entries = esoft.Entries.Cast<EventLogEntry>().Where(e => e.TimeGenerated >= fromDate).OrderByDescending(e => e.TimeGenerated);
+                    entries = eventLog.Entries.Cast<EventLogEntry>().Where(e => e.TimeGenerated >= fromDate).OrderByDescending(e => e.TimeGenerated);
 
                     //just to keep track of the SavedSizePercentage property
-                    double incrementValue = 0;
+                    double currentPercentage = 0;
                     // Each entry adds an equal share of 100. For example, 400 entries give 0.25
                     // per entry, so the last entry brings the total to 100.
                     double increment = 100.0 / entries.Count();
@@ -85,41 +85,41 @@ namespace Omron.Evtarel.ErrorReporting.WindowsEventLog
                     // FileMode.Create replaces any EventLogs.xml left by an earlier run.
                     using (var fs = new FileStream(filename, FileMode.Create))
                     {
-                        XDocument log = new XDocument();
-                        XElement xbase = new XElement(RootElementName);
+                        XDocument document = new XDocument();
+                        XElement rootElement = new XElement(RootElementName);
 
                         foreach (EventLogEntry entry in entries)
                         {
-                            XElement x = new XElement(EventLogElementName);
+                            XElement entryElement = new XElement(EventLogElementName);
 
-                            x.Add(new XAttribute("Source", entry.Source));
-                            x.Add(new XAttribute("Type", entry.EntryType));
+                            entryElement.Add(new XAttribute("Source", entry.Source));
+                            entryElement.Add(new XAttribute("Type", entry.EntryType));
                             // Time is written as the DateTime's default string form, in local
                             // time.
-                            x.Add(new XAttribute("Time", entry.TimeGenerated));
+                            entryElement.Add(new XAttribute("Time", entry.TimeGenerated));
 
                             XElement message = new XElement(EventLogMessageName, entry.Message);
-                            x.Add(message);
+                            entryElement.Add(message);
 
-                            xbase.Add(x);
+                            rootElement.Add(entryElement);
 
-                            incrementValue += increment;
-                            SavedSizePercentage = Convert.ToInt32(incrementValue);
+                            currentPercentage += increment;
+                            SavedSizePercentage = Convert.ToInt32(currentPercentage);
                         }
-                        log.Add(xbase);
+                        document.Add(rootElement);
 
                         // The document is written only after every entry has been added, so
                         // progress reaches 100 before any bytes are written.
-                        WriteXmlToStream(log, fs);
+                        WriteXmlToStream(document, fs);
 
-                        List<string> _filenames = new List<string> { filename };
+                        List<string> fileNames = new List<string> { filename };
                         // DoNotVerify returns the profile path even if the folder does not exist,
                         // and the archive folder is listed without an existence check.
-                        _filenames.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), WerFolder));
-                        FileNames.Add(new DiagnosticFileNames(Name, _filenames));                        
+                        fileNames.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), WerFolder));
+                        FileNames.Add(new DiagnosticFileNames(Name, fileNames));                        
                     }
 
-                    esoft.Dispose();
+                    eventLog.Dispose();
 
                     
 

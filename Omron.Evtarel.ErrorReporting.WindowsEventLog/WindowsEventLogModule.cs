@@ -1,5 +1,4 @@
 using Omron.Evtarel.ErrorReporting.Core;
-using Omron.Evtarel.ErrorReporting.WindowsEventLog;
 using Microsoft.Practices.Prism.Modularity;
 
 namespace Omron.Evtarel.ErrorReporting.WindowsEventLog
@@ -19,9 +18,9 @@ namespace Omron.Evtarel.ErrorReporting.WindowsEventLog
         /// </summary>
         public void Initialize()
         {
-            WindowsEventLogDiagnosticSource windowsEventLogdatasource = new WindowsEventLogDiagnosticSource(errorReportingService.LogDirectory);
+            var source = new WindowsEventLogDiagnosticSource(errorReportingService.LogDirectory);
             // The source must be registered here for the service to include it in reports.
-            errorReportingService.RegisterDiagnosticSource(windowsEventLogdatasource);
+            errorReportingService.RegisterDiagnosticSource(source);
         }
     }
 }
