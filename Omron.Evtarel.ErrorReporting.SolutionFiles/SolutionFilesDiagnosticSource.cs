@@ -60,9 +60,9 @@ namespace Omron.Evtarel.ErrorReporting.SolutionFiles
             MessageBox.Show(Resources.ViewSolutionFilesMessage, Resources.ViewSolutionFilesMessageTitle, MessageBoxButton.OK);
         }
 
-        private static string GetSolutionNameFromManifestFile(string mainfestFile)
+        private static string GetSolutionNameFromManifestFile(string manifestFile)
         {
-            XDocument xmlDoc = XDocument.Load(mainfestFile);
+            XDocument xmlDoc = XDocument.Load(manifestFile);
             XElement element = GetElement(xmlDoc.Root, "Solution");
             string solutionName = GetElementAttributeValue("solutionName", element);
 
@@ -97,17 +97,17 @@ namespace Omron.Evtarel.ErrorReporting.SolutionFiles
                 {
                     var directoryInfo = new DirectoryInfo(solutionDirectory);
                     var solutionName = directoryInfo.Name;
-                    var mainfestFile = Path.Combine(solutionDirectory, string.Concat(solutionName, ".manifest"));
+                    var manifestFile = Path.Combine(solutionDirectory, string.Concat(solutionName, ".manifest"));
                     // A folder counts as a solution only when it holds "<folder name>.manifest",
                     // e.g. "Line1\Line1.manifest"; other folders are ignored.
-                    if (File.Exists(mainfestFile))
+                    if (File.Exists(manifestFile))
                     {
                         try
                         {
                             // The display name comes from the manifest's solutionName attribute
                             // rather than the folder name; an IO, access, argument or XML failure
                             // drops only this solution and the loop continues.
-                            var diagnosticFileNames = new DiagnosticFileNames(GetSolutionNameFromManifestFile(mainfestFile), new List<string>(GetProjctFiles(solutionDirectory)));
+                            var diagnosticFileNames = new DiagnosticFileNames(GetSolutionNameFromManifestFile(manifestFile), new List<string>(GetProjectFiles(solutionDirectory)));
                             this.FileNames.Add(diagnosticFileNames);
                         }
                         catch (IOException)
@@ -131,17 +131,17 @@ namespace Omron.Evtarel.ErrorReporting.SolutionFiles
             }
         }
 
-        private static IEnumerable<string> GetProjctFiles(string directory)
+        private static IEnumerable<string> GetProjectFiles(string directory)
         {
             var projectFiles = new List<string>(Directory.GetFiles(directory));
-            string[] subDirectoires = Directory.GetDirectories(directory);
+            string[] subDirectories = Directory.GetDirectories(directory);
             // With no subfolders, the top-level files are the whole result.
-            if (!subDirectoires.Any())
+            if (!subDirectories.Any())
             {
                 return projectFiles;
             }
 
-            foreach (var subDirectory in subDirectoires)
+            foreach (var subDirectory in subDirectories)
             {
                 var directoryInfo = new DirectoryInfo(subDirectory);
                 var folderName = directoryInfo.Name;

@@ -20,8 +20,8 @@ namespace Omron.Evtarel.ErrorReporting.SolutionFiles
         public void Initialize()
         {
             string solutionsDirectory = this.errorReportingService.SysmacStudioSolutionsDirectory;
-            var logFilesDiagnosticSource = new SolutionFilesDiagnosticSource(this.errorReportingService.LogDirectory, solutionsDirectory);
-            this.errorReportingService.RegisterDiagnosticSource(logFilesDiagnosticSource);
+            var solutionFilesDiagnosticSource = new SolutionFilesDiagnosticSource(this.errorReportingService.LogDirectory, solutionsDirectory);
+            this.errorReportingService.RegisterDiagnosticSource(solutionFilesDiagnosticSource);
         }
     }
 }
