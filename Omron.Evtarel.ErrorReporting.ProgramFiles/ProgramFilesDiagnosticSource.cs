@@ -152,7 +152,7 @@ namespace Omron.Evtarel.ErrorReporting.ProgramFiles
             {
                 // Each file found during counting adds an equal share, so the bar reaches 100 once
                 // every counted file is listed; for example 400 files give 0.25 per file.
-                percentageIncrement = 100.0 / (double)this.numberOfFiles;
+                percentageIncrement = 100.0 / this.numberOfFiles;
             }
             else
             {
@@ -187,9 +187,9 @@ namespace Omron.Evtarel.ErrorReporting.ProgramFiles
         private static string GetMiddlewareInstalledPath()
         {
             // Programs installed in the 32-bit folder live under this path on a 64-bit system.
-            string ProgramX86PathEnvironment = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
             StringBuilder middlewareStrBuilder = new StringBuilder();
-            middlewareStrBuilder.Append(ProgramX86PathEnvironment);
+            middlewareStrBuilder.Append(programFilesX86);
             middlewareStrBuilder.Append(Path.DirectorySeparatorChar);
             middlewareStrBuilder.Append(ProgramFilesDiagnosticSource.MiddlewareInstalledFolder);
 
@@ -323,9 +323,9 @@ namespace Omron.Evtarel.ErrorReporting.ProgramFiles
 
             if (filePaths.Count() != 0)
             {
-                foreach (var fileElement in filePaths)
+                foreach (var filePath in filePaths)
                 {
-                    XElement xmlElement = CreateXmlElement(fileElement);
+                    XElement xmlElement = CreateXmlElement(filePath);
 
                     rootElement.Add(xmlElement);
 
@@ -354,11 +354,11 @@ namespace Omron.Evtarel.ErrorReporting.ProgramFiles
 
             if (dirPaths.Count() != 0)
             {
-                foreach (var dn in dirPaths)
+                foreach (var dirPath in dirPaths)
                 {
                     // Every nested file is added straight under the single root element, so the
                     // XML is a flat list with full paths rather than a tree.
-                    this.InitialiseData(dn, rootElement, percentageIncrement);
+                    this.InitialiseData(dirPath, rootElement, percentageIncrement);
                 }
             }
         }
