@@ -94,7 +94,7 @@ namespace Omron.Evtarel.ErrorReporting.LogFiles
             var onlineEditLogFiles = Path.Combine(this.DiagnosticsDirectory, LogFilesDiagnosticSource.OnlineEditLogFolder);
             // DoNotVerify returns the path even when the folder does not exist, so the entry is
             // always added below.
-            var meLogFiles = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), LogFilesDiagnosticSource.CodesysCacheFolder);
+            var codesysCacheFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), LogFilesDiagnosticSource.CodesysCacheFolder);
 
             var fileNames = new List<string>();
             fileNames.AddRange(sysmacStudioLogFiles);
@@ -105,7 +105,7 @@ namespace Omron.Evtarel.ErrorReporting.LogFiles
             // missing directory still becomes an entry.
             fileNames.Add(this.buildLogDirectory);
             fileNames.Add(onlineEditLogFiles);
-            fileNames.Add(meLogFiles);
+            fileNames.Add(codesysCacheFolder);
 
             // All paths go into one group under this source's name; the order of fileNames follows
             // the order of the calls above.
@@ -191,7 +191,7 @@ namespace Omron.Evtarel.ErrorReporting.LogFiles
             var logFilenames = new List<string>();
             // Stays empty when the Cx-Server directory is missing or its parent cannot be found,
             // and the existence check below then fails.
-            var ssInstallLog = string.Empty;
+            var cxserverParentDirectory = string.Empty;
             if (Directory.Exists(this.cxserverDirectory))
             {
                 // Add Cx-Server log files.
@@ -211,7 +211,7 @@ namespace Omron.Evtarel.ErrorReporting.LogFiles
                 {
                     // GetParent returns null for a root path, and FullName would then throw a
                     // NullReferenceException, which none of these catch clauses handle.
-                    ssInstallLog = Directory.GetParent(parentPath).FullName;
+                    cxserverParentDirectory = Directory.GetParent(parentPath).FullName;
                 }
                 catch (IOException)
                 {
@@ -225,9 +225,9 @@ namespace Omron.Evtarel.ErrorReporting.LogFiles
             }
 
             // Add CX-Server Installation log file.
-            if (Directory.Exists(ssInstallLog))
+            if (Directory.Exists(cxserverParentDirectory))
             {
-                AddLogFiles(ssInstallLog, SetupLog, logFilenames);
+                AddLogFiles(cxserverParentDirectory, SetupLog, logFilenames);
             }
 
             // Add Softserver Installer log file.
