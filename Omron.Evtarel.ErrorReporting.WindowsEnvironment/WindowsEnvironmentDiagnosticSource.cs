@@ -33,7 +33,7 @@ namespace Omron.Evtarel.ErrorReporting.WindowsEnvironment
 		private const string LocalAdministratorsGroupSid = "S-1-5-32-544";
 		#endregion
 
-		#region Constructores
+		#region Constructors
 
 		public WindowsEnvironmentDiagnosticSource(
 			string diagnosticsDirectory)
