@@ -596,13 +596,13 @@ namespace Omron.Evtarel.ErrorReporting.Implementation.ViewModels
                     // Other sources are flattened.
                     if (diagnosticSource.FileName == "SolutionFiles")
                     {
-                        var path = new List<string>();
+                        var relativePaths = new List<string>();
                         foreach (var file in filenames)
                         {
-                            path.Add(file.Replace(this.errorReportingService.SysmacStudioSolutionsDirectory + Path.DirectorySeparatorChar, ""));
+                            relativePaths.Add(file.Replace(this.errorReportingService.SysmacStudioSolutionsDirectory + Path.DirectorySeparatorChar, ""));
                         }
 
-                        foreach (var file in path)
+                        foreach (var file in relativePaths)
                         {
                             this.CopySolutionFilesToOmronErrorReportsDirectory(file, zipFile);
                             diagnosticSource.SavedSizePercentage = Convert.ToInt32(i * part);
